@@ -291,7 +291,7 @@ namespace FO4FaceRipper
             while(order.IndexOf(c_t) < order.IndexOf(t))
             {
                 writeField(c_t, c_d);
-                if (rpos() == limit) return;
+                if (rpos() == limit) { c_t = "KILL"; return; }
                 readField();
             }
         }
