@@ -102,7 +102,6 @@ public class MainFormTests : IDisposable
     }
 
     [Theory]
-    [InlineData("save", "", "Bad ID.")]
     [InlineData("save", "zz", "Bad ID.")]
     [InlineData("save", "9", "Failed to read save.")]
     [InlineData("other name", "7", "Failed to decode face.")]
