@@ -447,6 +447,7 @@ namespace FO4FaceRipper
                 writeField("MWGT", MWGT);
                 wmove(posb);
             }
+            else copyTilNext("KILL", maxr);
             streamCopy(br.BaseStream, bw.BaseStream, (uint)(br.BaseStream.Length - rpos()));
             if ((esp_npc_flags & 0x00040000) == 0x00040000) // compressed
             {
@@ -609,7 +610,8 @@ namespace FO4FaceRipper
         {
             if (l <= 0) return;
             byte[] z = new byte[l];
-            a.Read(z, 0, (int)l);
+            int n = 0, r;
+            while (n < l && (r = a.Read(z, n, (int)l - n)) > 0) n += r;
             b.Write(z, 0, (int)l);
         }
 
@@ -725,7 +727,7 @@ namespace FO4FaceRipper
                 return;
             }
 
-            if (!new FileInfo(file).Exists) return;
+            if (!File.Exists(file)) return;
 
             fs = new FileStream(file, FileMode.Open, FileAccess.Read);
             br = new BinaryReader(fs);

@@ -80,15 +80,17 @@ public class MainFormTests : IDisposable
         Assert.Equal(plugin(record(0x01000800, copied, false), other), File.ReadAllBytes(target + ".01000800.esp"));
     }
 
-    [Fact]
-    public void copyingIntoBareNpcWritesEachSubrecordOnce()
+    [Theory, InlineData(true), InlineData(false)]
+    public void copyingIntoBareNpcWritesEachSubrecordOnce(bool sourceHasFace)
     {
         byte[] start = cat(sub("EDID", ascii("NP\0")), sub("ACBS", new byte[20]));
         string target = write("a.esp", plugin(record(0x01000800, cat(start, sub("RNAM", u32(0x13)), sub("DNAM", u32(7))), false)));
-        load("source", write("a.fos", fos("Nora", 2, player(2, "Nora", face(1), true))), "7");
+        byte[] source = sourceHasFace ? player(2, "Nora", face(1), true) : changeForm(0x400007, 0x89, 0x22, pre(2, "Nora"), true);
+        load("source", write("a.fos", fos("Nora", 2, source)), "7");
         load("target", target, "01000800");
         click("copyFace");
-        byte[] copied = cat(sub("EDID", ascii("NP\0")), sub("ACBS", cat(u32(5), new byte[16])), sub("RNAM", u32(0x13)), sub("DNAM", u32(7)), copiedFace(1, new byte[0]));
+        byte[] copied = cat(sub("EDID", ascii("NP\0")), sub("ACBS", cat(u32(sourceHasFace ? 5 : 4), new byte[16])), sub("RNAM", u32(0x13)), sub("DNAM", u32(7)),
+            sourceHasFace ? copiedFace(1, new byte[0]) : new byte[0]);
         Assert.Equal(plugin(record(0x01000800, copied, false)), File.ReadAllBytes(target + ".01000800.esp"));
     }
 
@@ -107,11 +109,13 @@ public class MainFormTests : IDisposable
     [InlineData("other name", "7", "Failed to decode face.")]
     [InlineData("other level", "7", "Failed to decode face.")]
     [InlineData("plugin", "01000802", "Failed to load plugin.")]
+    [InlineData("empty path", "7", "")]
     public void failedLoadLeavesRowUnloaded(string kind, string id, string message)
     {
         byte[] bytes = kind == "plugin" ? plugin(record(0x01000800, sub("EDID", ascii("X")), false))
             : fos(kind == "other name" ? "Nate" : "Nora", kind == "other level" ? 3u : 2u, player(2, "Nora", face(1), false));
-        Assert.Equal(new[] { message }, load("source", write(kind == "plugin" ? "a.esp" : "a.fos", bytes), id));
+        string file = write(kind == "plugin" ? "a.esp" : "a.fos", bytes);
+        Assert.Equal(message, string.Join("|", load("source", kind == "empty path" ? "" : file, id)));
         Assert.Empty(click("sourceDump"));
         Assert.Single(Directory.GetFiles(dir));
     }
