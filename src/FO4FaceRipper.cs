@@ -109,7 +109,7 @@ namespace FO4FaceRipper
             return Encoding.Default.GetString(br.ReadBytes((int)l));
         }
 
-        private byte[] readString(string s)
+        private byte[] getBytes(string s)
         {
             return Encoding.Default.GetBytes(s);
         }
@@ -257,15 +257,15 @@ namespace FO4FaceRipper
         {
             if (b.Length >= 32766)
             {
-                bw.Write(readString("XXXX"));
+                bw.Write(getBytes("XXXX"));
                 bw.Write((ushort)4);
                 bw.Write((uint)b.Length);
-                bw.Write(readString(t));
+                bw.Write(getBytes(t));
                 bw.Write((ushort)0);
             }
             else
             {
-                bw.Write(readString(t));
+                bw.Write(getBytes(t));
                 bw.Write((ushort)b.Length);
             }
             bw.Write(b);
