@@ -483,9 +483,9 @@ namespace FO4FaceRipper
             rskip(1);                                                             // skip old type
             streamCopy(br.BaseStream, s,     (uint)(offset_size - s.Position));  // copy offset_type+1 -> offset_size
 
-            uint size_new_face = (uint)(getSize() - offset_face_start);
+            uint size_old_face = (uint)(getSize() - offset_face_start);
             uint size_new_empty = 0x0;
-            uint new_fsize = getSize() - size_new_face + size_new_empty;
+            uint new_fsize = getSize() - size_old_face + size_new_empty;
             uint fsizec_new = 0; // compression disabled
             bw.Write(new_fsize);
             bw.Write(fsizec_new);
