@@ -148,11 +148,11 @@ namespace FO4FaceRipper
             if ((t & 64) == 64)
             {
                 t = t & ~64u;
-                return "[00" + hex((byte)t) + hex((br.ReadBytes(2))) + "]";
+                return "[00" + hex((byte)t) + hex(br.ReadBytes(2)) + "]";
             }
             else
             {
-                return "(!) " + hex((byte)t) + hex((br.ReadBytes(2)));
+                return "(!) " + hex((byte)t) + hex(br.ReadBytes(2));
             }
         }
 
@@ -186,7 +186,6 @@ namespace FO4FaceRipper
             if ((cflags &   0x00004800) == 0x00004800)
             {
                 br.ReadByte();
-                rpos();
                 o.WriteLine("[HCLF: Hair Color]"); o.WriteLine("FORM: " + refform()); o.WriteLine();
                 o.WriteLine("[QNAM: Skin Tone]"); o.WriteLine("R: " + (br.ReadByte() / 255f) + " G: " + (br.ReadByte() / 255f) + " B: " + (br.ReadByte() / 255f) + " A: " + (br.ReadByte() / 255f)); o.WriteLine();
                 o.WriteLine("[FTST: Texture]"); o.WriteLine("FORM: " + refform()); o.WriteLine();
@@ -208,7 +207,7 @@ namespace FO4FaceRipper
                 {
                     keys = hex(br.ReadBytes(2));
                     values = hex(br.ReadBytes(4));
-                    string v = hex((byte)Math.Round((br.ReadSingle() * 100d)));
+                    string v = hex((byte)Math.Round(br.ReadSingle() * 100d));
                     if (v != "00")
                     {
                         if (values == "FFFFFFFF")
@@ -410,7 +409,7 @@ namespace FO4FaceRipper
                 {
                     keys = src.br.ReadBytes(2);
                     values = src.br.ReadBytes(4);
-                    byte v = (byte)Math.Round((src.br.ReadSingle() * 100d));
+                    byte v = (byte)Math.Round(src.br.ReadSingle() * 100d);
                     if (v > 0)
                     {
                         if (values[0] == 0xFF && values[1] == 0xFF && values[2] == 0xFF && values[3] == 0xFF)
@@ -598,7 +597,7 @@ namespace FO4FaceRipper
                 rskip(10);
             }
             if ((cflags & 0x00000040) == 0x00000040) rskip(br.ReadByte());
-            if ((cflags & 0x00000020) == 0x00000020 && readString((uint)br.ReadUInt16()) != player_name && refid == 0x400007) return false; // if player and name mismatch; abort
+            if ((cflags & 0x00000020) == 0x00000020 && readString(br.ReadUInt16()) != player_name && refid == 0x400007) return false; // if player and name mismatch; abort
             if ((cflags & 0x00000400) == 0x00000400) rskip(3);
             if ((cflags & 0x00000208) == 0x00000208) rskip(32);
             if (fsizec == 0) offset_face_start = rpos() - offset_size - fsize_sz;
@@ -656,7 +655,7 @@ namespace FO4FaceRipper
                 {
                     rskip(2);
                     s = br.ReadUInt32();
-                    o.WriteLine(n + " | " + 4 + " | " + (s));
+                    o.WriteLine(n + " | " + 4 + " | " + s);
                 }
                 else
                 {
@@ -678,11 +677,9 @@ namespace FO4FaceRipper
 
         private bool processPLUGIN()
         {
-            uint si;
             if (readString(4) == "TES4")
             {
-                si = br.ReadUInt32();
-                rskip(16 + si);
+                rskip(16 + br.ReadUInt32());
             }
 
             esp_grup_sz = 0;
